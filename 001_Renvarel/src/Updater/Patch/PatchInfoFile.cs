@@ -1,0 +1,6 @@
+namespace Renvarel.Updater.Patch;
+
+public class PatchInfoFile
+{
+    public string? Readme { get; set; }
+}
