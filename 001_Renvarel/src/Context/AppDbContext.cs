@@ -10,6 +10,7 @@ using Renvarel.Context;
 using System.Diagnostics;
 using System.Linq.Expressions;
 using Renvarel.Common;
+using Renvarel.Core;
 
 namespace Renvarel.Context
 {
@@ -208,8 +209,8 @@ namespace Renvarel.Context
             public PatchInfo[] Patches { get; set; }
         }
 
-        public AppDbContext(DbContextOptions options, DbContextConfig dbContextConfig)
-            : base(options, dbContextConfig)
+        public AppDbContext(Application application, DbContextOptions options)
+            : base(application, options)
         {
         }
     }

@@ -17,7 +17,7 @@ namespace Renvarel.Docker
 
         public event EventHandler<WebMessageEventArgs>? OnWebProgress;
 
-        public DockerService(IConfiguration configuration, string url, Version version)
+        public DockerService(IConfiguration configuration, string url, System.Version version)
         {
             this.configuration = configuration;
 

@@ -81,7 +81,7 @@ public class Program
             {
                 services.AddSingleton(new DockerService(config, 
                     config.GetSection("DockerServer:Url").Get<string>(),
-                    new Version(
+                    new System.Version(
                         config.GetSection("DockerServer:VersionMajor").Get<int>(),
                         config.GetSection("DockerServer:VersionMinor").Get<int>()
                     )));

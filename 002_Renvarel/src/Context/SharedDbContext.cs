@@ -230,6 +230,15 @@ public partial class SharedDbContext : DbContext
     }
 
     /// <summary>
+    /// Current user holds one of the roles of the comma-separated list
+    /// </summary>
+    public bool IsInRoles(string roles)
+    {
+        var rolesArray = roles.Split(',');
+        return UsersRoles.Any(x => x.UserId == Application.UserId && rolesArray.Contains(x.Role.Name));
+    }
+
+    /// <summary>
     /// Установить текущую базу данных
     /// </summary>
     public void SelectCurrentDatabase(string dbName = null, int? userId = null)

@@ -116,6 +116,7 @@ namespace Renvarel.Identity
                 }
 
                 return new JWT.Builder.JwtBuilder()
+                    .WithAlgorithm(new JWT.Algorithms.HMACSHA256Algorithm())
                     .WithSecret(AppSettings.TokenSecret)
                     .MustVerifySignature()
                     .Decode(token) != null;

@@ -1,0 +1,20 @@
+using Microsoft.AspNetCore.Mvc.Testing;
+using Xunit;
+
+namespace Renvarel.Tests;
+
+public class StartTests : IClassFixture<WebApplicationFactory<Renvarel.Updater.Program>>
+{
+    private readonly WebApplicationFactory<Renvarel.Updater.Program> factory;
+
+    public StartTests(WebApplicationFactory<Renvarel.Updater.Program> factory) => this.factory = factory;
+
+    [Theory]
+    [InlineData("api/docker/test", "DockerController started ok")]
+    [InlineData("api/patch/test", "PatchController started ok")]
+    public async Task ControllersAnswer(string url, string text)
+    {
+        var answer = await factory.CreateClient().GetStringAsync(url);
+        Assert.Equal(text, answer);
+    }
+}
