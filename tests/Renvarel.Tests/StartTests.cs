@@ -1,13 +1,12 @@
-using Microsoft.AspNetCore.Mvc.Testing;
 using Xunit;
 
 namespace Renvarel.Tests;
 
-public class StartTests : IClassFixture<WebApplicationFactory<Renvarel.Updater.Program>>
+public class StartTests : IClassFixture<UpdaterFactory>
 {
-    private readonly WebApplicationFactory<Renvarel.Updater.Program> factory;
+    private readonly UpdaterFactory factory;
 
-    public StartTests(WebApplicationFactory<Renvarel.Updater.Program> factory) => this.factory = factory;
+    public StartTests(UpdaterFactory factory) => this.factory = factory;
 
     [Theory]
     [InlineData("api/docker/test", "DockerController started ok")]

@@ -35,7 +35,7 @@ namespace Renvarel.Docker
                 var images = await dockerService.ImagesListAsync();
                 var result = images
                 .Where(x => x.Labels != null && x.Labels.Any(y => y.Value.StartsWith("renvarel-")))
-                .Select(x => new { ID = x.ID, ImageName = x.RepoTags.FirstOrDefault() })
+                .Select(x => new { ID = x.ID, ImageName = x.RepoTags?.FirstOrDefault() })
                 .Select(x => new { x.ID, x.ImageName, IsCloud = x.ImageName != null && x.ImageName.Contains('/') });
 
                 return Ok(System.Text.Json.JsonSerializer.Serialize(result));
