@@ -11,7 +11,7 @@ using NLog;
 
 namespace Renvarel.Updater.Patch;
 
-public class PatchController : AppApiController
+public class PatchController : AppApiController, IDisposable
 {
     private readonly PatchService patchService;
 
@@ -111,6 +111,11 @@ public class PatchController : AppApiController
         return Ok(true);
     }
 
+
+    public void Dispose()
+    {
+        patchService.Dispose();
+    }
 
     private static void WebProgress(HttpResponse response, WebMessageEvent message)
     {

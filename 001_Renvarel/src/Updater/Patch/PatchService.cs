@@ -11,7 +11,7 @@ using FileInfo = Renvarel.Updater.Patch.FileInfo;
 
 namespace Renvarel.Updater.Patch;
 
-public class PatchService
+public class PatchService : IDisposable
 {
     private readonly IConfiguration configuration;
     private readonly DockerService dockerService;
@@ -24,11 +24,22 @@ public class PatchService
         this.dockerService = dockerService;
         if (this.dockerService != null)
         {
-            this.dockerService.OnWebProgress += (o, e) =>
-            {
-                WebProgress(e);
-            };
+            this.dockerService.OnWebProgress += DockerProgress;
         }
+    }
+
+    private void DockerProgress(object sender, WebMessageEventArgs e)
+    {
+        WebProgress(e);
+    }
+
+    /// <summary>
+    /// DockerService is a singleton: the subscription ends with the request.
+    /// </summary>
+    public void Dispose()
+    {
+        if (dockerService != null)
+            dockerService.OnWebProgress -= DockerProgress;
     }
     
     
