@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Renvarel.Tests;
 
-public class CoreDbTests : IClassFixture<CoreFixture>
+public partial class CoreDbTests : IClassFixture<CoreFixture>
 {
     private readonly CoreFixture core;
 
