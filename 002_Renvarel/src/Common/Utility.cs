@@ -99,16 +99,16 @@ namespace Renvarel.Common
                 }
 
                 // Sized copies go into a folder named by the suffix, added straight onto path. For
-                // example, path plus "w80\" holds "id.jpg". path should therefore end with a
+                // example, path plus "w80/" holds "id.jpg". path should therefore end with a
                 // separator.
-                var di = new System.IO.DirectoryInfo(path + (!String.IsNullOrEmpty(suffix) ? suffix + "\\" : ""));
+                var di = new System.IO.DirectoryInfo(path + (!String.IsNullOrEmpty(suffix) ? suffix + "/" : ""));
                 if (!di.Exists) { di.Create(); }
 
                 resizedImage.Save(
                     String.Format(
-                        "{0}{1}\\{2}.{3}",
+                        "{0}{1}/{2}.{3}",
                         path,
-                        !String.IsNullOrEmpty(suffix) ? suffix + "\\" : "",
+                        !String.IsNullOrEmpty(suffix) ? suffix + "/" : "",
                         id,
                         extension
                     ),
