@@ -30,6 +30,13 @@ public class DockerFixture : UpdaterFactory
             Host.DockerCli($"import -c \"LABEL com.docker.compose.service={name} com.docker.compose.project=renvarel\" " +
                 $"-c \"CMD [\\\"/bin/sleep\\\",\\\"3600\\\"]\" - {name}:latest", $"{Folder}/rootfs.tar");
         }
+        // A pulled image whose tag a newer image took over: it keeps no tag at all.
+        Host.DockerCli("import -c \"LABEL com.docker.compose.service=renvarel-old\" - 127.0.0.1:5001/renvarel-old", $"{Folder}/rootfs.tar");
+        Host.DockerCli("push 127.0.0.1:5001/renvarel-old");
+        Host.DockerCli("rmi 127.0.0.1:5001/renvarel-old");
+        Host.DockerCli("pull 127.0.0.1:5001/renvarel-old");
+        Host.DockerCli("tag renvarel-web 127.0.0.1:5001/renvarel-old");
+        Host.DockerCli("rmi 127.0.0.1:5001/renvarel-old");
         Host.DockerCli($"save -o {Folder}/web.tar renvarel-web:latest");
         Host.DockerCli($"save -o {Folder}/other.tar renvarel-other:latest");
         Host.DockerCli("tag renvarel-cloud:latest 127.0.0.1:5001/renvarel-cloud:latest");
@@ -100,6 +107,7 @@ public class DockerTests : IClassFixture<DockerFixture>
         var renvarel = (await Get("api/docker/images/renvarel")).EnumerateArray().ToList();
         Assert.False(renvarel.Single(x => x.Text("ImageName") == "renvarel-web:latest").GetProperty("IsCloud").GetBoolean());
         Assert.True(renvarel.Single(x => x.Text("ImageName") == "127.0.0.1:5001/renvarel-cloud:latest").GetProperty("IsCloud").GetBoolean());
+        Assert.False(renvarel.Single(x => x.Text("ImageName") == null).GetProperty("IsCloud").GetBoolean());
 
         var found = (await Get("api/docker/images/search?imageName=renvarel-other")).EnumerateArray().ToList();
         Assert.Equal("renvarel-other", Assert.Single(found).Text("ImageTag"));
