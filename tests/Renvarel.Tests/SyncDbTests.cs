@@ -81,7 +81,7 @@ public class SyncDbTests : IClassFixture<SyncDbFixture>, IDisposable
         File.WriteAllText($"{install}/_skip.sql", "insert into install_log(step) values('skip')");
 
         var events = await Install();
-        await Install();
+        Assert.DoesNotContain(await Install(), x => x.Text("Error") != null);
 
         var ops = events.Select(x => x.Text("Op")).ToList();
         Assert.Equal("Installing database RENVAREL_SHARED ...", ops[0]);

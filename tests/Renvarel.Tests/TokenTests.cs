@@ -43,6 +43,12 @@ public class TokenTests : IClassFixture<UpdaterFactory>
             c.Request.Headers.Authorization = "Bearer " + token;
         });
         Assert.Equal(42, AuthHandler.UserId(context.User));
+        context = await factory.Server.SendAsync(c =>
+        {
+            c.Request.Path = "/api/patch/test";
+            c.Request.Headers.Authorization = "Bearer " + Tampered(token);
+        });
+        Assert.Equal(0, AuthHandler.UserId(context.User));
     }
 
     [Fact]
