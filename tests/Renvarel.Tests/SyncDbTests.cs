@@ -15,7 +15,7 @@ namespace Renvarel.Tests;
 public class SyncDbFixture : UpdaterFactory
 {
     public readonly string Folder = Host.TempFolder();
-    private static readonly string Patches = Path.GetFullPath("../../../../../001_Renvarel/Patches");
+    private static readonly string Patches = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../001_Renvarel/Patches"));
 
     public SyncDbFixture()
     {
