@@ -69,8 +69,9 @@ public class SyncDbTests : IClassFixture<SyncDbFixture>, IDisposable
         return row.Id;
     });
 
-    private async Task<List<string>> Log() => await Task.FromResult(fixture.Db(db =>
-        db.Database.SqlQueryRaw<string>("select step as \"Value\" from install_log order by id").ToList()));
+    /// <summary>The steps a test's scripts wrote into a log table, in order.</summary>
+    private List<string> Steps(string table) => fixture.Db(db =>
+        db.Database.SqlQueryRaw<string>($"select step as \"Value\" from {table} order by id").ToList());
 
     [Fact]
     public async Task InstallRunsPreinstallFirstAndPostinstallLast()
@@ -90,7 +91,7 @@ public class SyncDbTests : IClassFixture<SyncDbFixture>, IDisposable
         Assert.Contains("Skipped _skip.sql", ops);
         Assert.Contains("Run a.sql ...", ops);
         Assert.DoesNotContain(events, x => x.Text("Error") != null);
-        Assert.Equal(new[] { "a", "post" }, await Log());
+        Assert.Equal(new[] { "a", "post" }, Steps("install_log"));
     }
 
     [Fact]
@@ -105,7 +106,7 @@ public class SyncDbTests : IClassFixture<SyncDbFixture>, IDisposable
 
         Assert.Contains("no_such_table", Assert.Single(events, x => x.Text("Error") != null).Text("Error"));
         Assert.DoesNotContain(events, x => x.Text("Op") == "Run b.sql ...");
-        Assert.Empty(await Log());
+        Assert.Empty(Steps("install_log"));
     }
 
     [Fact]
@@ -152,9 +153,9 @@ public class SyncDbTests : IClassFixture<SyncDbFixture>, IDisposable
     public async Task ExecuteRunsGoBatchesAndKeepsErrors()
     {
         await Install();
-        fixture.Db(db => db.Database.ExecuteSqlRaw("drop table if exists exec_log; create table exec_log(step text)"));
-        var id = AddMigration("1.0", "insert into exec_log values('1')\r\nGo\r\nselect * from no_such_table\ngo\n" +
-            "insert into exec_log values('3') -- go\nGO\ninsert into exec_log values('4')\n  go  \ninsert into exec_log values('5')");
+        fixture.Db(db => db.Database.ExecuteSqlRaw("drop table if exists exec_log; create table exec_log(id serial, step text)"));
+        var id = AddMigration("1.0", "insert into exec_log(step) values('1')\r\nGo\r\nselect * from no_such_table\ngo\n" +
+            "insert into exec_log(step) values('3') -- go\nGO\ninsert into exec_log(step) values('4')\n  go  \ninsert into exec_log(step) values('5')");
 
         var row = await Execute(id);
 
@@ -162,20 +163,20 @@ public class SyncDbTests : IClassFixture<SyncDbFixture>, IDisposable
         Assert.True(row.GetProperty("TimeProcessed").GetInt32() >= 0);
         Assert.NotNull(fixture.Db(db => db.Migrations.Single(x => x.Id == id).ProcessDate));
         // A failing batch leaves later ones running; "  go  " does not split, so its batch fails whole.
-        Assert.Equal(new[] { "1", "3" }, fixture.Db(db => db.Database.SqlQueryRaw<string>("select step as \"Value\" from exec_log").ToList()));
+        Assert.Equal(new[] { "1", "3" }, Steps("exec_log"));
     }
 
     [Fact]
     public async Task ExecuteRunsOnlyOnTheMarkedDatabases()
     {
         await Install();
-        fixture.Db(db => db.Database.ExecuteSqlRaw("drop table if exists exec_log; create table exec_log(step text)"));
-        var skipped = AddMigration("1.0", "-- dbcontext: OTHER\ninsert into exec_log values('skipped')");
-        var applied = AddMigration("1.0", "-- dbcontext: OTHER | RENVAREL_TEST\ninsert into exec_log values('applied')");
+        fixture.Db(db => db.Database.ExecuteSqlRaw("drop table if exists exec_log; create table exec_log(id serial, step text)"));
+        var skipped = AddMigration("1.0", "-- dbcontext: OTHER\ninsert into exec_log(step) values('skipped')");
+        var applied = AddMigration("1.0", "-- dbcontext: OTHER | RENVAREL_TEST\ninsert into exec_log(step) values('applied')");
 
         Assert.Equal("skipped", (await Execute(skipped)).Text("Results"));
         Assert.Null((await Execute(applied)).Text("Errors"));
-        Assert.Equal(new[] { "applied" }, fixture.Db(db => db.Database.SqlQueryRaw<string>("select step as \"Value\" from exec_log").ToList()));
+        Assert.Equal(new[] { "applied" }, Steps("exec_log"));
         Assert.Equal("Patch not found", (await Execute(int.MaxValue)).Text("Errors"));
     }
 
