@@ -102,7 +102,9 @@ public class DockerTests : IClassFixture<DockerFixture>
         Host.DockerCli("pull 127.0.0.1:5001/renvarel-cloud");
 
         var all = (await Get("api/docker/images/list")).EnumerateArray().ToList();
-        Assert.Contains(all, x => x.GetProperty("RepoTags").EnumerateArray().Any(t => t.GetString() == "renvarel-web:latest"));
+        // An untagged image may answer RepoTags null or [].
+        Assert.Contains(all, x => x.GetProperty("RepoTags").ValueKind == JsonValueKind.Array
+            && x.GetProperty("RepoTags").EnumerateArray().Any(t => t.GetString() == "renvarel-web:latest"));
 
         var renvarel = (await Get("api/docker/images/renvarel")).EnumerateArray().ToList();
         Assert.False(renvarel.Single(x => x.Text("ImageName") == "renvarel-web:latest").GetProperty("IsCloud").GetBoolean());
