@@ -42,10 +42,10 @@ public partial class CoreDbTests : IClassFixture<CoreFixture>
         var (scope, _, app) = core.Scope();
         using var _s = scope;
 
-        app.Cache.Set("short", "value", TimeSpan.FromMilliseconds(30));
+        app.Cache.Set("short", "value", TimeSpan.FromMilliseconds(500));
         app.Cache.Set("long", "value", TimeSpan.FromMinutes(1));
         Assert.Equal("value", app.Cache["short"]);
-        Thread.Sleep(60);
+        Thread.Sleep(1000);
 
         Assert.Null(app.Cache["short"]);
         Assert.Equal("value", app.Cache["long"]);
