@@ -26,15 +26,6 @@ public class PatchTests : IClassFixture<DockerFixture>
     private async Task<List<JsonElement>> Patches() =>
         JsonDocument.Parse(await client.GetStringAsync("api/patch")).RootElement.EnumerateArray().ToList();
 
-    private async Task<List<JsonElement>> Stream(string url, string json = "")
-    {
-        var answer = await client.PostAsync(url, new StringContent(json, Encoding.UTF8, "application/json"));
-        Assert.Equal("text/event-stream", answer.Content.Headers.ContentType?.MediaType);
-        var events = Host.Events(await answer.Content.ReadAsStringAsync());
-        Assert.Equal("END", events.Last().Text("Op"));
-        return events;
-    }
-
     [Fact]
     public async Task ListMarksErrorsAndDisabledImages()
     {
@@ -59,7 +50,7 @@ public class PatchTests : IClassFixture<DockerFixture>
         DockerFixture.RemoveImage("renvarel-other");
         var patches = (await Patches()).Take(1).ToList();
 
-        var events = await Stream("api/patch/publish", JsonSerializer.Serialize(patches));
+        var events = await client.Stream("api/patch/publish", JsonSerializer.Serialize(patches));
 
         Assert.Contains(events, x => x.Text("Op") == "1.0.0 skipped image renvarel-web (for future)");
         Assert.Single(events, x => x.Text("Op") == "1.0.0 started container - renvarel-other");
@@ -81,7 +72,7 @@ public class PatchTests : IClassFixture<DockerFixture>
             .Replace("\"FileName\":\"web.tar\"", $"\"FileName\":\"{imageFile ?? "web.tar"}\"");
         DockerFixture.RemoveImage("renvarel-web");
 
-        var events = await Stream("api/patch/publish", json);
+        var events = await client.Stream("api/patch/publish", json);
 
         Assert.Single(events, x => x.Text("Error") != null);
         Assert.DoesNotContain(events, x => x.Text("Op")?.Contains("start publish image") == true);
@@ -91,11 +82,11 @@ public class PatchTests : IClassFixture<DockerFixture>
     [Fact]
     public async Task InstallAndUninstallStreamTheCommandsOutput()
     {
-        var events = await Stream("api/patch/install");
+        var events = await client.Stream("api/patch/install");
         Assert.Contains(events, x => x.Text("Op") == "install system" && x.Text("Info") == "renvarel-data");
         Assert.Contains("renvarel-data", Host.DockerCli("volume ls -q"));
 
-        events = await Stream("api/patch/uninstall");
+        events = await client.Stream("api/patch/uninstall");
         Assert.Contains(events, x => x.Text("Op") == "uninstall system" && x.Text("Info") == "renvarel-data");
         Assert.DoesNotContain("renvarel-data", Host.DockerCli("volume ls -q"));
     }

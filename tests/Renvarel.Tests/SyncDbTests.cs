@@ -51,13 +51,10 @@ public class SyncDbTests : IClassFixture<SyncDbFixture>, IDisposable
 
     public void Dispose() => Directory.SetCurrentDirectory(startFolder);
 
-    private async Task<List<JsonElement>> Install()
-    {
-        var answer = await client.PostAsync("api/syncdb/install", Json(new { DbName = "RENVAREL_TEST" }));
-        var events = Host.Events(await answer.Content.ReadAsStringAsync());
-        Assert.Equal("END", events.Last().Text("Op"));
-        return events;
-    }
+    private Task<List<JsonElement>> Install() =>
+        client.Stream("api/syncdb/install", JsonSerializer.Serialize(new { DbName = "RENVAREL_TEST" }));
+
+    private const string CreateInstallLog = "drop table if exists install_log;\ncreate table install_log(id serial, step text)";
 
     private static StringContent Json(object value) => new(JsonSerializer.Serialize(value), Encoding.UTF8, "application/json");
 
@@ -77,7 +74,7 @@ public class SyncDbTests : IClassFixture<SyncDbFixture>, IDisposable
     public async Task InstallRunsPreinstallFirstAndPostinstallLast()
     {
         File.WriteAllText($"{install}/postinstall.sql", "insert into install_log(step) values('post')");
-        File.WriteAllText($"{install}/preinstall.sql", "drop table if exists install_log;\ncreate table install_log(id serial, step text)");
+        File.WriteAllText($"{install}/preinstall.sql", CreateInstallLog);
         File.WriteAllText($"{install}/a.sql", "insert into install_log(step) values('a')");
         File.WriteAllText($"{install}/_skip.sql", "insert into install_log(step) values('skip')");
 
@@ -97,7 +94,7 @@ public class SyncDbTests : IClassFixture<SyncDbFixture>, IDisposable
     [Fact]
     public async Task AFailingScriptEndsTheInstall()
     {
-        File.WriteAllText($"{install}/preinstall.sql", "drop table if exists install_log;\ncreate table install_log(id serial, step text)");
+        File.WriteAllText($"{install}/preinstall.sql", CreateInstallLog);
         File.WriteAllText($"{install}/a.sql", "insert into no_such_table values(1)");
         File.WriteAllText($"{install}/b.sql", "insert into install_log(step) values('b')");
         File.WriteAllText($"{install}/postinstall.sql", "insert into install_log(step) values('post')");

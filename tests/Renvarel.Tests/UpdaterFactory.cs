@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Text;
 using System.Text.Json;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
@@ -47,12 +48,21 @@ public static class Host
 
     public static string DockerCli(string args, string stdinFile = null) => Run("docker", $"-H {Docker} {args}", stdinFile);
 
-    /// <summary>The data of each server-sent event, parsed as a browser's EventSource would.</summary>
-    public static List<JsonElement> Events(string stream) =>
-        stream.Split("\n\n", StringSplitOptions.RemoveEmptyEntries)
+    /// <summary>
+    /// Posts json and reads the answer as a browser's EventSource would: the data of each
+    /// server-sent event, parsed; the stream ends with END.
+    /// </summary>
+    public static async Task<List<JsonElement>> Stream(this HttpClient client, string url, string json = "")
+    {
+        var answer = await client.PostAsync(url, new StringContent(json, Encoding.UTF8, "application/json"));
+        Assert.Equal("text/event-stream", answer.Content.Headers.ContentType?.MediaType);
+        var events = (await answer.Content.ReadAsStringAsync()).Split("\n\n", StringSplitOptions.RemoveEmptyEntries)
             .Where(x => x.StartsWith("data: "))
             .Select(x => JsonDocument.Parse(x.Substring(6)).RootElement)
             .ToList();
+        Assert.Equal("END", events.Last().Text("Op"));
+        return events;
+    }
 
     public static string Text(this JsonElement e, string name) =>
         e.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
