@@ -48,5 +48,9 @@ public partial class CoreDbTests
         await Tree().DeleteNodeAsync(new AppOption { NODE_ID = n[1].NODE_ID, PARENT_ID = n[3].NODE_ID, IS_DELETED = false });
         Assert.False(n[1].IS_DELETED || n[2].IS_DELETED);
         Assert.True(n[3].HAS_CHILDS);
+
+        // "first" into a leaf: N3 gains its first child.
+        await Move(n[0], n[2], "first");
+        Assert.True(n[2].HAS_CHILDS);
     }
 }

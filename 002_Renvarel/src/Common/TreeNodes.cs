@@ -153,7 +153,8 @@ namespace Renvarel.Common
                 }
                 else if (ev.Where == "first")
                 {
-                    source.PARENT_ID = target?.NODE_ID;
+                    newParentId = target?.NODE_ID;
+                    source.PARENT_ID = newParentId;
                     source.LEVEL_ID = (target?.LEVEL_ID ?? 0) + 1;
                     // Taking the minimum sibling SORT_ID minus one puts the node first. For
                     // example, a smallest value of 3 gives 2. When there are no siblings the
@@ -204,8 +205,7 @@ namespace Renvarel.Common
                 cache.SORT_ID = source.SORT_ID;
 
                 // Both the old and the new parent get HAS_CHILDS recalculated, because one may
-                // have lost its last child and the other gained its first. For "first",
-                // newParentId stays null, so only the old parent is updated.
+                // have lost its last child and the other gained its first.
                 if (oldParentId != null)
                 {
                     CalcHasChilds((int)oldParentId);
