@@ -100,6 +100,8 @@ public partial class CoreDbTests
         Assert.Equal(new DateTime(2026, 12, 14), friday.AddBusinessDays(1));
         Assert.Equal(new DateTime(2026, 12, 10), new DateTime(2026, 12, 14).AddBusinessDays(-2));
         Assert.Equal(3, DateTimeExtensions.BusinessDateDiff(new DateTime(2026, 12, 14), new DateTime(2026, 12, 16)));
+        Assert.Equal(-5, DateTimeExtensions.BusinessDateDiff(new DateTime(2026, 7, 17), new DateTime(2026, 7, 13)));
+        Assert.Equal(1, DateTimeExtensions.BusinessDateDiff(new DateTime(2026, 7, 13), new DateTime(2026, 7, 13)));
 
         var (scope, db, _) = core.Scope();
         using var _s = scope;

@@ -33,10 +33,11 @@ namespace Renvarel.Common
         /// <returns></returns>
         public static int BusinessDateDiff(DateTime from, DateTime to)
         {
-            // Both ends are counted: Monday to Wednesday with no holidays gives 3.
+            // Both ends are counted: Monday to Wednesday with no holidays gives 3, the same day
+            // gives 1, and Wednesday back to Monday gives -3.
             var result = 1;
-            var sign = from < to ? 1 : -1;
-            while (from < to)
+            var sign = from <= to ? 1 : -1;
+            while (sign > 0 ? from < to : from > to)
             {
                 from = from.AddBusinessDays(sign);
                 result++;
