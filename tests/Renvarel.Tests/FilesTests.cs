@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.FileProviders;
 using OfficeOpenXml;
 using Renvarel.Common;
@@ -136,6 +137,8 @@ public partial class CoreDbTests : IDisposable
         var (env, configuration, web) = Site(environment);
 
         Assert.Equal(expected.Replace("{web}", web), env.MapUrlPath(configuration, url, isLocal));
+        // The program's own settings map to a Files folder beside it.
+        Assert.Equal(expected.Replace("{web}", "Files"), env.MapUrlPath(core.Services.GetRequiredService<IConfiguration>(), url, isLocal));
         Assert.Equal(Path.Combine(env.ContentRootPath, "Templates/a.xlsx"), env.MapAppPath("/Templates/a.xlsx"));
     }
 
