@@ -54,7 +54,8 @@ public class SyncDbTests : IClassFixture<SyncDbFixture>, IDisposable
     private Task<List<JsonElement>> Install() =>
         client.Stream("api/syncdb/install", JsonSerializer.Serialize(new { DbName = "RENVAREL_TEST" }));
 
-    private const string CreateInstallLog = "drop table if exists install_log;\ncreate table install_log(id serial, step text)";
+    /// <summary>SQL that makes the empty table that a test's scripts log their steps to (read by Steps).</summary>
+    private static string CreateLog(string table) => $"drop table if exists {table};\ncreate table {table}(id serial, step text)";
 
     private static StringContent Json(object value) => new(JsonSerializer.Serialize(value), Encoding.UTF8, "application/json");
 
@@ -74,7 +75,7 @@ public class SyncDbTests : IClassFixture<SyncDbFixture>, IDisposable
     public async Task InstallRunsPreinstallFirstAndPostinstallLast()
     {
         File.WriteAllText($"{install}/postinstall.sql", "insert into install_log(step) values('post')");
-        File.WriteAllText($"{install}/preinstall.sql", CreateInstallLog);
+        File.WriteAllText($"{install}/preinstall.sql", CreateLog("install_log"));
         File.WriteAllText($"{install}/a.sql", "insert into install_log(step) values('a')");
         File.WriteAllText($"{install}/_skip.sql", "insert into install_log(step) values('skip')");
 
@@ -94,7 +95,7 @@ public class SyncDbTests : IClassFixture<SyncDbFixture>, IDisposable
     [Fact]
     public async Task AFailingScriptEndsTheInstall()
     {
-        File.WriteAllText($"{install}/preinstall.sql", CreateInstallLog);
+        File.WriteAllText($"{install}/preinstall.sql", CreateLog("install_log"));
         File.WriteAllText($"{install}/a.sql", "insert into no_such_table values(1)");
         File.WriteAllText($"{install}/b.sql", "insert into install_log(step) values('b')");
         File.WriteAllText($"{install}/postinstall.sql", "insert into install_log(step) values('post')");
@@ -150,7 +151,7 @@ public class SyncDbTests : IClassFixture<SyncDbFixture>, IDisposable
     public async Task ExecuteRunsGoBatchesAndKeepsErrors()
     {
         await Install();
-        fixture.Db(db => db.Database.ExecuteSqlRaw("drop table if exists exec_log; create table exec_log(id serial, step text)"));
+        fixture.Db(db => db.Database.ExecuteSqlRaw(CreateLog("exec_log")));
         var id = AddMigration("1.0", "insert into exec_log(step) values('1')\r\nGo\r\nselect * from no_such_table\ngo\n" +
             "insert into exec_log(step) values('3') -- go\nGO\ninsert into exec_log(step) values('4')\n  go  \ninsert into exec_log(step) values('5')");
 
@@ -167,7 +168,7 @@ public class SyncDbTests : IClassFixture<SyncDbFixture>, IDisposable
     public async Task ExecuteRunsOnlyOnTheMarkedDatabases()
     {
         await Install();
-        fixture.Db(db => db.Database.ExecuteSqlRaw("drop table if exists exec_log; create table exec_log(id serial, step text)"));
+        fixture.Db(db => db.Database.ExecuteSqlRaw(CreateLog("exec_log")));
         var skipped = AddMigration("1.0", "-- dbcontext: OTHER\ninsert into exec_log(step) values('skipped')");
         var applied = AddMigration("1.0", "-- dbcontext: OTHER | RENVAREL_TEST\ninsert into exec_log(step) values('applied')");
 
