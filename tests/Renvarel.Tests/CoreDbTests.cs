@@ -24,7 +24,7 @@ public partial class CoreDbTests : IClassFixture<CoreFixture>
     [Fact]
     public void LogonAsOverridesTheRequestUserUntilLogoffAs()
     {
-        var (scope, _, app) = core.Scope(null);
+        var (scope, db, app) = core.Scope(null);
         using var _s = scope;
         var accessor = scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>();
         accessor.HttpContext = new DefaultHttpContext();
@@ -33,6 +33,10 @@ public partial class CoreDbTests : IClassFixture<CoreFixture>
         app.LogonAs(7);
         Assert.Equal(7, app.UserId);
         app.LogoffAs();
+        Assert.Equal(1000, app.UserId);
+
+        // A failed database switch reaches the caller, and its temporary logon is undone.
+        Assert.Throws<Npgsql.PostgresException>(() => db.SelectCurrentDatabase("RENVAREL_MISSING", 7));
         Assert.Equal(1000, app.UserId);
     }
 

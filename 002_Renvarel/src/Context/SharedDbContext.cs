@@ -266,14 +266,14 @@ public partial class SharedDbContext : DbContext
                     Database.GetDbConnection().ChangeDatabase(dbName);
                 }
             }
-
+        }
+        finally
+        {
+            // A failed switch reaches the caller, and the temporary logon is undone either way.
             if (userId.HasValue)
             {
                 Application.LogoffAs();
             }
-        }
-        catch (Exception ex)
-        {
         }
     }
 
