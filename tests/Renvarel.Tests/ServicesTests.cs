@@ -62,7 +62,12 @@ public partial class CoreDbTests
         public Task StartAsync(CancellationToken stoppingToken)
         {
             Calls.Add($"{GetType().Name} start");
-            return Task.Delay(Timeout.Infinite, stoppingToken);
+            // The service takes a moment to finish once it is told to stop.
+            return Task.Delay(Timeout.Infinite, stoppingToken).ContinueWith(_ =>
+            {
+                Thread.Sleep(200);
+                Calls.Add($"{GetType().Name} end");
+            });
         }
 
         public Task StopAsync(CancellationToken stoppingToken)
@@ -90,8 +95,10 @@ public partial class CoreDbTests
         Assert.Equal(new[] { "HostedProbe start", "ScopedProbe start" }, HostedProbe.Calls);
         await host.StopAsync();
 
-        // The scoped service ends with its own scope; the singleton with the host.
-        Assert.Equal(new[] { "HostedProbe start", "ScopedProbe start", "ScopedProbe stop", "ScopedProbe dispose", "HostedProbe stop" }, HostedProbe.Calls);
+        // Stop waits for each service to end; the scoped service ends with its own scope, the
+        // singleton with the host.
+        Assert.Equal(new[] { "HostedProbe start", "ScopedProbe start", "ScopedProbe stop", "ScopedProbe end", "ScopedProbe dispose",
+            "HostedProbe stop", "HostedProbe end" }, HostedProbe.Calls);
     }
 
     [Fact]
@@ -114,6 +121,14 @@ public partial class CoreDbTests
         again.Writer.Complete();
         var merged = await Channels.Merge(Channels.Split(again.Reader, 3)).ReadAllAsync().ToListAsync();
         Assert.Equal(Enumerable.Range(1, 7), merged.Order());
+
+        // A failed source ends the split and merged readers with its error.
+        var failing = Channel.CreateUnbounded<int>();
+        failing.Writer.TryWrite(1);
+        failing.Writer.Complete(new InvalidOperationException("source failed"));
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            Channels.Merge(Channels.Split(failing.Reader, 2)).ReadAllAsync().ToListAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.Equal("source failed", error.Message);
     }
 
     [Fact]

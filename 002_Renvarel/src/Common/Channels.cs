@@ -28,16 +28,21 @@ namespace Renvarel.Common
             _ = Task.Run(async () =>
             {
                 int index = 0;
-                // Items go out in order: with n = 3 the 1st, 4th, 7th... land in reader 0.
-                await foreach (var item in ch.ReadAllAsync())
+                Exception error = null;
+                try
                 {
-                    // пишем в очередной буфер
-                    await outputs[index].Writer.WriteAsync(item);
-                    // смещаемся на следующий буфер (по кругу)
-                    index = (index + 1) % n;
+                    // Items go out in order: with n = 3 the 1st, 4th, 7th... land in reader 0.
+                    await foreach (var item in ch.ReadAllAsync())
+                    {
+                        // пишем в очередной буфер
+                        await outputs[index].Writer.WriteAsync(item);
+                        // смещаемся на следующий буфер (по кругу)
+                        index = (index + 1) % n;
+                    }
                 }
-                // когда ch завершён - завершаем и все выходные каналы
-                foreach (var i in outputs) i.Writer.Complete();
+                catch (Exception ex) { error = ex; }
+                // когда ch завершён - завершаем и все выходные каналы, с ошибкой ch, если она была
+                foreach (var i in outputs) i.Writer.Complete(error);
             });
 
             // возвращаем выходные буферы с доступом только на чтение
@@ -46,8 +51,8 @@ namespace Renvarel.Common
 
 
         /// <summary>
-        /// Readers finish only after ch completes; if ch faults, the outputs are never completed.
-        /// Fan-in: order across inputs is not preserved, only within each input.
+        /// The output finishes only after every input completes; a faulted input completes it
+        /// with that error. Fan-in: order across inputs is not preserved, only within each input.
         /// </summary>
         public static ChannelReader<T> Merge<T>(IList<ChannelReader<T>> inputs)
         {
@@ -66,11 +71,16 @@ namespace Renvarel.Common
                         await output.Writer.WriteAsync(item);
                 }
 
-                // запускаем параллельные задачи чтения со всех входных буферов 
-                // и ждём их завершения
-                await Task.WhenAll(inputs.Select(i => PumpInput(i)));
+                Exception error = null;
+                try
+                {
+                    // запускаем параллельные задачи чтения со всех входных буферов 
+                    // и ждём их завершения
+                    await Task.WhenAll(inputs.Select(i => PumpInput(i)));
+                }
+                catch (Exception ex) { error = ex; }
                 // по завершении всех задач - помечаем выходной буфер как завершённый
-                output.Writer.Complete();
+                output.Writer.Complete(error);
             });
 
             // возвращаем выходной буфер с доступом только на чтение

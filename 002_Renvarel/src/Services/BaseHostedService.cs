@@ -87,12 +87,12 @@ namespace Renvarel.Services
             logger.Error(exceptionFromExecuteAsync);
         }
 
-        public Task StopAsync(CancellationToken cancellationToken)
+        public async Task StopAsync(CancellationToken cancellationToken)
         {
             if (!IsStarted)
             {
                 logger.Trace("has already stopped!");
-                return Task.CompletedTask;
+                return;
             }
 
             logger.Trace("is stopping...");
@@ -100,14 +100,14 @@ namespace Renvarel.Services
             try
             {
                 stoppingTokenSource?.Cancel();
-                // WhenAny is not awaited, so stopping does not wait for the service to finish.
-                Task.WhenAny(startTask);
+                // The scope is released only once the service has finished, or the host stops
+                // waiting.
+                await Task.WhenAny(startTask, Task.Delay(Timeout.Infinite, cancellationToken));
             }
             finally
             {
                 ReleaseResources();
             }
-            return Task.CompletedTask;
         }
 
         /// <summary>
