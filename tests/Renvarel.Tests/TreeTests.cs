@@ -52,5 +52,9 @@ public partial class CoreDbTests
         // "first" into a leaf: N3 gains its first child.
         await Move(n[0], n[2], "first");
         Assert.True(n[2].HAS_CHILDS);
+
+        // Several ids "first" keep their order.
+        await Tree().MoveNodeAsync(new TreeNodeEvent { SourceIds = $"{n[1].NODE_ID},{n[0].NODE_ID}", TargetId = n[3].NODE_ID, Where = "first" });
+        Assert.Equal("N4:1,N2:2,N3:3,N1:4", Order());
     }
 }

@@ -78,11 +78,11 @@ namespace Renvarel.Common
                 ids.Add(ev.SourceId);
             }
 
-            if (ev.Where == "after")
+            if (ev.Where == "after" || ev.Where == "first")
             {
-                // Each "after" move lands directly after the same target, so moving the ids in
-                // reverse order leaves them in their original order. For example, moving 3,4,5
-                // after 9 gives 9,3,4,5.
+                // Each "after" move lands directly after the same target, and each "first" move
+                // before the first child, so moving the ids in reverse order leaves them in their
+                // original order. For example, moving 3,4,5 after 9 gives 9,3,4,5.
                 ids.Reverse();
             }
 
