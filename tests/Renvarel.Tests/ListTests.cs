@@ -17,10 +17,11 @@ namespace Renvarel.Tests;
 public partial class CoreDbTests
 {
     [Theory]
-    [InlineData("True", "/api/patch/list", 1)]
-    [InlineData("False", "/api/patch/list", 0)]
-    [InlineData("True", "/api/excluded/list", 0)]
-    public void UsersLogFilterWritesARowWhenLoggingIsOn(string logging, string path, int rows)
+    [InlineData("True", "/api/patch/list", false, 1)]
+    [InlineData("True", "/api/patch/list", true, 1)]
+    [InlineData("False", "/api/patch/list", false, 0)]
+    [InlineData("True", "/api/excluded/list", false, 0)]
+    public void UsersLogFilterWritesARowWhenLoggingIsOn(string logging, string path, bool failed, int rows)
     {
         var (scope, db, app) = core.Scope(71);
         using var _s = scope;
@@ -38,8 +39,16 @@ public partial class CoreDbTests
         db.SaveChanges();
 
         filter.OnActionExecuting(new ActionExecutingContext(action, new List<IFilterMetadata>(), new Dictionary<string, object>(), null));
-        filter.OnActionExecuted(new ActionExecutedContext(action, new List<IFilterMetadata>(), null));
+        var executed = new ActionExecutedContext(action, new List<IFilterMetadata>(), null);
+        if (failed)
+        {
+            // The action threw after adding a row: only the log row is saved.
+            db.Mols.Add(new MOL { MOL_ID = 72, NAME = "partial" });
+            executed.Exception = new InvalidOperationException();
+        }
+        filter.OnActionExecuted(executed);
 
+        Assert.Null(db.Mols.AsNoTracking().FirstOrDefault(x => x.MOL_ID == 72));
         var logs = db.UsersLogs.AsNoTracking().ToList();
         Assert.Equal(rows, logs.Count);
         Assert.All(logs, x => Assert.Equal((71, path, "?id=1"), (x.UserId, x.Url, x.Request)));

@@ -63,8 +63,10 @@ namespace Renvarel.Services
                     TimeStart = DateTime.Now
                 };
             }
-            catch (Exception)
-            { }
+            catch (Exception ex)
+            {
+                logger.Error(ex);
+            }
         }
 
         public void OnActionExecuted(ActionExecutedContext context)
@@ -74,9 +76,14 @@ namespace Renvarel.Services
             {
                 log.Logged = true;
                 log.TimeEnd = DateTime.Now;
+                // A failed action's pending changes are dropped, so that only the log row is saved.
+                if (context.Exception != null)
+                {
+                    db.DetachAllEntities();
+                }
                 db.UsersLogs.Add(log);
                 // Saves synchronously on the request's shared context, which also writes any other
-                // pending changes in it.
+                // pending changes of a successful action.
                 db.SaveChanges();
             }
         }
