@@ -60,6 +60,7 @@ public partial class CoreDbTests
     public void SqlFormatsAndParameters()
     {
         Assert.Equal("'O''Neil'", Utility.SqlFormat(SqlDbType.VarChar, "O'Neil"));
+        Assert.Equal("'O''Neil'", Utility.SqlFormat(SqlDbType.NVarChar, "O'Neil"));
         Assert.Equal("'2024-03-05'", Utility.SqlFormat(SqlDbType.DateTime, new DateTime(2024, 3, 5, 10, 0, 0)));
         Assert.Equal("1", Utility.SqlFormat(SqlDbType.Bit, true));
         Assert.Equal("5", Utility.SqlFormat(SqlDbType.Int, 5));

@@ -75,7 +75,7 @@ namespace Renvarel.Common
                     gr.Clear(System.Drawing.Color.Transparent);
                     if (suffix.StartsWith("c"))
                     {
-                        var gp = new System.Drawing.Drawing2D.GraphicsPath();
+                        using var gp = new System.Drawing.Drawing2D.GraphicsPath();
                         gp.AddEllipse(0, 0, w, w);
                         gr.SetClip(gp);
                     }
@@ -297,9 +297,10 @@ namespace Renvarel.Common
 
         public static string SqlFormat(SqlDbType type, object value)
         {
-            // Quotes are added only for VarChar, Date and DateTime. A null value of any type
+            // Quotes are added for the text types, Date and DateTime. A null value of any type
             // returns the bare word null.
-            string q = ((type == SqlDbType.VarChar || type == SqlDbType.Date || type == SqlDbType.DateTime) ? "'" : "");
+            string q = ((type == SqlDbType.VarChar || type == SqlDbType.NVarChar || type == SqlDbType.Char || type == SqlDbType.NChar
+                || type == SqlDbType.Text || type == SqlDbType.NText || type == SqlDbType.Date || type == SqlDbType.DateTime) ? "'" : "");
             if (value != null)
             {
                 // Dates lose their time part. Types not listed here must already hold a string, or
