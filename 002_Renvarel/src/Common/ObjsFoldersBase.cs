@@ -103,6 +103,12 @@ namespace Renvarel.Common
 
         public async Task<OBJS_FOLDER> AddFolder(TreeNodeEvent ev, string objType = null)
         {
+            // The new folder goes under the target, so the target is checked as in MoveFolder.
+            if (ev.TargetId != null)
+            {
+                AssertEdit((int)ev.TargetId);
+            }
+
             // This number only names the folder: if the highest NODE_ID is 41, the new folder is
             // "Новая папка #42". The row's own NODE_ID is not set here and is read back after
             // saving.

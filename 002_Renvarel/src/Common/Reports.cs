@@ -67,7 +67,7 @@ namespace Renvarel.Common
             FileFromTemplateInfo file = uploader.CreateFromTemplate(filter.UID, templateName);
 
             FileInfo tmpFile = new FileInfo(file.DestFullFileName);
-            ExcelPackage pck = new ExcelPackage(tmpFile, file.TemplateFile);
+            using ExcelPackage pck = new ExcelPackage(tmpFile, file.TemplateFile);
             ExcelWorksheet wsData = pck.Workbook.Worksheets[dataWorksheetIndex];
             // Long reports get up to 600 seconds before the command times out.
             T[] rows = (await db.Database.GetDbConnection().QueryAsync<T>(sql, filter, commandTimeout: 600)).ToArray();
@@ -122,7 +122,7 @@ namespace Renvarel.Common
             FileUploader uploader = new FileUploader(env, configuration);
             FileFromTemplateInfo file = uploader.CreateFromTemplate(uid, templateName);
 
-            ExcelPackage pck = new ExcelPackage(new FileInfo(file.DestFullFileName), file.TemplateFile);
+            using ExcelPackage pck = new ExcelPackage(new FileInfo(file.DestFullFileName), file.TemplateFile);
             pck.Workbook.Worksheets[0].Cells["A2"].LoadFromCollection(rows);
             pck.Save();
             uploader.MoveLocalFile(uid, file);

@@ -95,7 +95,9 @@ public partial class SharedDbContext
     public async Task ObjSetShare(int uid, OBJS_SHARE[] shares)
     {
         // Existing rights are removed first, so the array passed in becomes the full set of
-        // rights; an empty array leaves no access at all.
+        // rights; an empty array leaves no access at all. One transaction keeps the old rights
+        // when the new rows cannot be saved.
+        using var transaction = await Database.BeginTransactionAsync();
         await Database.ExecuteSqlRawAsync("delete from objs_shares where obj_uid={0}", uid);
         shares.ToList()
             .ForEach(x =>
@@ -109,5 +111,6 @@ public partial class SharedDbContext
             });
         ObjectsShares.AddRange(shares);
         await SaveChangesAsync();
+        await transaction.CommitAsync();
     }
 }
