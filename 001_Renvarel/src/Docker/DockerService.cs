@@ -25,7 +25,7 @@ namespace Renvarel.Docker
             {
                 Client = new DockerClientConfiguration(new Uri(url)).CreateClient(version);
             }
-            catch (Exception ex) { }
+            catch (Exception) { throw; }
         }
 
         public async Task<object> GetVersion()

@@ -94,6 +94,7 @@ public class Program
         catch (Exception e)
         {
             logger.Error(e);
+            throw;
         }
 
         var webApp = builder.Build();

@@ -46,7 +46,7 @@ public class PatchController : AppApiController, IDisposable
         catch (Exception ex)
         {
             logger.Error(ex);
-            return BadRequest(ex.InnerException);
+            return BadRequest(ex.UserMessage());
         }
     }
 

@@ -84,7 +84,8 @@ public class PatchService : IDisposable
         Dictionary<string, string> disabledDockerImages = new ();
         
         // отключаем образы с дублирующимся именем во всех версиях, кроме последней
-        foreach (var patchInfo in result.OrderByDescending(x => x.Version))
+        foreach (var patchInfo in result.OrderByDescending(x => System.Version.TryParse(x.Version, out var version) ? version : null)
+                     .ThenByDescending(x => x.Version))
         {
             foreach (var docker in patchInfo.DockerImages)
             {
@@ -126,7 +127,16 @@ public class PatchService : IDisposable
         foreach (var fileInfo in files)
         {
             var fileContents = File.ReadAllText(fileInfo.FileNameFull);
-            var dockerImage = System.Text.Json.JsonSerializer.Deserialize<DockerImage>(fileContents);
+            DockerImage dockerImage;
+            try
+            {
+                dockerImage = System.Text.Json.JsonSerializer.Deserialize<DockerImage>(fileContents);
+            }
+            catch (Exception e)
+            {
+                // A bad description file marks the patch as erroneous.
+                dockerImage = new DockerImage { ImageName = fileInfo.FileName, Errors = e.Message };
+            }
 
             if (dockerImage.ImageFile != null)
             {
