@@ -21,11 +21,7 @@ namespace Renvarel.Docker
         {
             this.configuration = configuration;
 
-            try
-            {
-                Client = new DockerClientConfiguration(new Uri(url)).CreateClient(version);
-            }
-            catch (Exception) { throw; }
+            Client = new DockerClientConfiguration(new Uri(url)).CreateClient(version);
         }
 
         public async Task<object> GetVersion()
