@@ -10,12 +10,12 @@ namespace Renvarel.Tests;
 
 /// <summary>
 /// The Updater on the PostgreSQL of .ci/run. During a test the working folder holds a copy of
-/// 001_Renvarel's Patches, so each test can add install scripts of its own.
+/// Renvarel.Updater's Patches, so each test can add install scripts of its own.
 /// </summary>
 public class SyncDbFixture : UpdaterFactory
 {
     public readonly string Folder = Host.TempFolder();
-    private static readonly string Patches = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../001_Renvarel/Patches"));
+    private static readonly string Patches = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../Renvarel.Updater/Patches"));
 
     public SyncDbFixture()
     {
