@@ -77,7 +77,7 @@ public static class ListExtensions
     public static List<T> ToListWithNoLock<T>(this IQueryable<T> query, Expression<Func<T, bool>> expression = null)
     {
         List<T> entities = null;
-        using (TransactionScope scope = CreateTrancation())
+        using (TransactionScope scope = CreateTransaction())
         {
             if (expression != null)
                 query = query.Where(expression);
@@ -90,11 +90,11 @@ public static class ListExtensions
 	public static async Task<List<T>> ToListWithNoLockAsync<T>(this IQueryable<T> query, CancellationToken cancellationToken = default, Expression<Func<T, bool>> expression = null)
 	{
 		List<T> entities = null;
-		using (TransactionScope scope = CreateTrancation())
+		using (TransactionScope scope = CreateTransaction())
 		{
 			if (expression != null)
 				query = query.Where(expression);
-			// The scope must flow across await; that is why CreateTrancation enables async flow.
+			// The scope must flow across await; that is why CreateTransaction enables async flow.
 			entities = await query.ToListAsync(cancellationToken);
 			scope.Complete();
 		}
@@ -105,6 +105,6 @@ public static class ListExtensions
 	/// Required joins an ambient transaction if one exists. In that case the outer transaction's
 	/// isolation level has to match.
 	/// </summary>
-	private static TransactionScope CreateTrancation() => new TransactionScope(TransactionScopeOption.Required,
+	private static TransactionScope CreateTransaction() => new TransactionScope(TransactionScopeOption.Required,
             new TransactionOptions() { IsolationLevel = System.Transactions.IsolationLevel.ReadUncommitted }, TransactionScopeAsyncFlowOption.Enabled);
 }

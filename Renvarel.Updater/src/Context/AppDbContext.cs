@@ -148,10 +148,10 @@ namespace Renvarel.Context
             return row;
         }
 
-        public ExecuteCommandTextReults ExecuteCommandText(string scriptText)
+        public ExecuteCommandTextResults ExecuteCommandText(string scriptText)
         {
             var conn = Database.GetDbConnection();
-            var ret = new ExecuteCommandTextReults();
+            var ret = new ExecuteCommandTextResults();
             
             var logger = NLog.LogManager.GetCurrentClassLogger();
 
@@ -215,7 +215,7 @@ namespace Renvarel.Context
         }
     }
 
-    public class ExecuteCommandTextReults
+    public class ExecuteCommandTextResults
     {
         public string Errors;
         public string Results;

@@ -23,7 +23,7 @@ namespace Renvarel.SyncDb
     {
 
         #region Db
-        private AppDbContext cm;
+        private AppDbContext db;
         #endregion
 
         #region Logger
@@ -38,7 +38,7 @@ namespace Renvarel.SyncDb
         /// <param name="db"></param>
         public SyncDbController(AppDbContext db)
         {
-            cm = db;
+            this.db = db;
             logger = NLog.LogManager.GetCurrentClassLogger();
         }
         #endregion
@@ -47,7 +47,7 @@ namespace Renvarel.SyncDb
         [Route("databases")]
         public IActionResult GetDatabases()
         {
-            return Ok(cm.AppDatabases.ToArray());
+            return Ok(db.AppDatabases.ToArray());
         }
 
         /// <summary>
@@ -60,11 +60,11 @@ namespace Renvarel.SyncDb
         {
             try
             {
-                cm.Database.OpenConnection();
-                cm.Database.GetDbConnection()
+                db.Database.OpenConnection();
+                db.Database.GetDbConnection()
                     .ChangeDatabase(filter.DbName);
 
-                var rows = cm.GetMigrationsRows(filter);
+                var rows = db.GetMigrationsRows(filter);
                 return Ok(rows);
             }
             catch (Exception ex)
@@ -131,7 +131,7 @@ namespace Renvarel.SyncDb
         {
             try
             {
-                cm.Database.OpenConnection();
+                db.Database.OpenConnection();
 
                 var sqlScripts = new List<PatchSql>();
                 foreach (var patch in args.Patches)
@@ -156,7 +156,7 @@ namespace Renvarel.SyncDb
 
                 // The connection opened above stays open while UploadMigration switches databases
                 // on it.
-                bool result = cm.UploadMigration(args.DbNames, sqlScripts);
+                bool result = db.UploadMigration(args.DbNames, sqlScripts);
 
                 return Ok(result);
             }
@@ -177,9 +177,9 @@ namespace Renvarel.SyncDb
         {
             try
             {
-                cm.Database.OpenConnection();
+                db.Database.OpenConnection();
 
-                bool result = cm.ClearMigration(args.DbNames, args.Patches);
+                bool result = db.ClearMigration(args.DbNames, args.Patches);
                 return Ok(result);
             }
             catch (Exception ex)
@@ -198,14 +198,14 @@ namespace Renvarel.SyncDb
         {
             try
             {
-                cm.Database.OpenConnection();
+                db.Database.OpenConnection();
 
                 // ExecuteMigration looks up the row by Id in whichever database the connection is
                 // switched to here.
-                cm.Database.GetDbConnection()
+                db.Database.GetDbConnection()
                     .ChangeDatabase(row.DbName);
 
-                var newIten = cm.ExecuteMigration(row.Id);
+                var newIten = db.ExecuteMigration(row.Id);
 
                 return Ok(newIten);
             }
@@ -246,8 +246,8 @@ namespace Renvarel.SyncDb
             // Предустановочный скрипт
             if (ExecutePrePost(dbName, sqlScripts, "preinstall.sql"))
             {
-                cm.Database.OpenConnection();
-                var conn = cm.Database.GetDbConnection();
+                db.Database.OpenConnection();
+                var conn = db.Database.GetDbConnection();
 
                 // Перекинуть в базу
                 conn.ChangeDatabase(dbName);
@@ -275,7 +275,7 @@ namespace Renvarel.SyncDb
                         await (new WebMessageEvent($"{step} ..."))
                             .EventEmit(response);
 
-                        var res = cm.ExecuteCommandText(patchFile.Script);
+                        var res = db.ExecuteCommandText(patchFile.Script);
                         if (res.Errors != null)
                             throw new Exception(res.Errors);
 
@@ -318,20 +318,20 @@ namespace Renvarel.SyncDb
         /// </summary>
         private bool ExecutePrePost(string dbName, List<PatchSql> sqlScripts, string scriptFileName)
         {
-            var preInstall = sqlScripts.FirstOrDefault(x => x.Items.Any(y => y.FileName == scriptFileName));
-            var patchFile = preInstall?.Items.FirstOrDefault(x => x.FileName == scriptFileName);
+            var scriptGroup = sqlScripts.FirstOrDefault(x => x.Items.Any(y => y.FileName == scriptFileName));
+            var patchFile = scriptGroup?.Items.FirstOrDefault(x => x.FileName == scriptFileName);
 
             if (patchFile != null)
             {
-                cm.Database.OpenConnection();
-                var conn = cm.Database.GetDbConnection();
+                db.Database.OpenConnection();
+                var conn = db.Database.GetDbConnection();
 
                 // Перекинуть в базу
                 conn.ChangeDatabase(dbName);
 
-                var res = cm.ExecuteCommandText(patchFile.Script);
+                var res = db.ExecuteCommandText(patchFile.Script);
                 // The file is removed even when its script failed.
-                preInstall.Items.Remove(patchFile);
+                scriptGroup.Items.Remove(patchFile);
                 if (!string.IsNullOrEmpty(res.Errors))
                     throw new Exception(res.Errors);
                 // Errors is null when no batch failed, so reaching this line returns true.

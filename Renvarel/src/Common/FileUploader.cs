@@ -99,7 +99,7 @@ namespace Renvarel.Common
 
             // In production a 3-character random suffix is added so repeated reports get distinct
             // names, e.g. "report.xlsx" becomes "report-1a2.xlsx".
-            string fOption = env.IsProduction() ? "-" + Guid.NewGuid().ToString().Substring(0, 3) : "";
+            string nameSuffix = env.IsProduction() ? "-" + Guid.NewGuid().ToString().Substring(0, 3) : "";
 
             var fullDestDirPath = env.MapUrlPath(configuration, result.DestDirUrl, true);
             try
@@ -126,7 +126,7 @@ namespace Renvarel.Common
                 }
 
                 // Splices the suffix before the extension: "name" + "-1a2" + ".xlsx".
-                result.DestFileName = fileName.Substring(0, fileName.Length - ext.Length) + fOption + ext; // удаляем расширение, доб. divide, возвр. расшир.
+                result.DestFileName = fileName.Substring(0, fileName.Length - ext.Length) + nameSuffix + ext; // удаляем расширение, доб. divide, возвр. расшир.
 
             }
             catch (Exception x)

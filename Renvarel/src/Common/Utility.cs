@@ -324,7 +324,7 @@ namespace Renvarel.Common
                 if (value.Length > 10) { throw new Exception("Value is bigger then 2^" + 10.ToString()); }
                 // The string is reversed so that index l carries weight 2^l. For example, "101"
                 // gives 1+4 = 5. Any character other than '1' counts as 0.
-                char[] test = value.ToCharArray(); Array.Reverse(test); value = new string(test);
+                char[] chars = value.ToCharArray(); Array.Reverse(chars); value = new string(chars);
                 for (int l = 0; l < value.Length; l++) { if (value[l].Equals('1')) { i += TwoPowArray[l]; } }
             }
             catch (Exception) { }

@@ -40,7 +40,7 @@ public class PatchController : AppApiController, IDisposable
     {
         try
         {
-            var result = await this.patchService.NewsList();
+            var result = await this.patchService.PatchesList();
             return Ok(result);
         }
         catch (Exception ex)

@@ -49,7 +49,7 @@ public class PatchService : IDisposable
     }
 
 
-    public async Task<List<PatchInfo>> NewsList()
+    public async Task<List<PatchInfo>> PatchesList()
     {
         var directories = Directory.GetDirectories(FolderRoot(), "*",
                 SearchOption.TopDirectoryOnly)
@@ -225,10 +225,10 @@ public class PatchService : IDisposable
                 .OrderBy(name => name)
                 .Select((name, index) => new FileInfo() { Index = index, FileName = Path.GetFileName(name), FileNameFull = name }));
 
-            var directorie = Directory.GetDirectories(folder)
+            var directories = Directory.GetDirectories(folder)
                 .OrderBy(name => name);
 
-            foreach (var dir in directorie)
+            foreach (var dir in directories)
             {
                 gatherFiles(dir, scripts);
             }                    

@@ -1,7 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using System.Linq;
 
-public static class DbContextExensions
+public static class DbContextExtensions
 {
     /// <summary>
     /// Detaches every tracked entry, so later queries reload from the database and SaveChanges
