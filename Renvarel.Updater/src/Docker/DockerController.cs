@@ -63,8 +63,7 @@ namespace Renvarel.Docker
         [HttpPost("images/load/file")]
         public async Task<IActionResult> ImageLoadFile(string fileName, string imageName)
         {
-            var json = await dockerService.ImageLoadFileAsync(fileName, imageName);
-            return Ok(json);
+            return Ok(await dockerService.ImageLoadFileAsync(fileName, imageName));
         }
 
         [HttpPost("images/load/cloud")]

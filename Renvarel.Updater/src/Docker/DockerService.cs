@@ -28,8 +28,7 @@ namespace Renvarel.Docker
         {
             try
             {
-                var version = await Client.System.GetVersionAsync();
-                return version;
+                return await Client.System.GetVersionAsync();
             }
             catch (Exception ex)
             {
@@ -75,14 +74,13 @@ namespace Renvarel.Docker
 
         public async Task<IList<ImagesListResponse>> ImagesListAsync()
         {
-            var images = await Client.Images.ListImagesAsync(new ImagesListParameters { All = true });
-            return images;
+            return await Client.Images.ListImagesAsync(new ImagesListParameters { All = true });
         }
 
         public async Task<List<ImageSearchResult>> ImageSearchAsync(string imageName)
         {
             var images = await ImagesListAsync();
-            var results = images
+            return images
               .Where(image => image.Labels != null)
               .SelectMany(image => image.Labels
                   .Where(label => label.Key == "com.docker.compose.service")
@@ -93,14 +91,11 @@ namespace Renvarel.Docker
                   }))
               .Where(result => result.ImageTag == imageName)
               .ToList();
-
-            return results;
         }
 
         public async Task<IList<IDictionary<string, string>>> ImageDeleteAsync(string imageName)
         {
-            var result = await Client.Images.DeleteImageAsync(imageName, new ImageDeleteParameters { });
-            return result;
+            return await Client.Images.DeleteImageAsync(imageName, new ImageDeleteParameters { });
         }
 
         public async Task<string> ImageSearchAndDeleteAsync(string imageName)
@@ -109,8 +104,7 @@ namespace Renvarel.Docker
             var results = await ImageSearchAsync(imageName);
             if (results.Count > 0)
             {
-                var result2 = await ImageDeleteAsync(imageName);
-                result = System.Text.Json.JsonSerializer.Serialize(result2);
+                result = System.Text.Json.JsonSerializer.Serialize(await ImageDeleteAsync(imageName));
             }
             return result;
         }
@@ -212,14 +206,13 @@ namespace Renvarel.Docker
 
         public async Task<IList<ContainerListResponse>> ContainersListAsync()
         {
-            var containers = await Client.Containers.ListContainersAsync(new ContainersListParameters { All = true });
-            return containers;
+            return await Client.Containers.ListContainersAsync(new ContainersListParameters { All = true });
         }
 
         public async Task<List<ContainersSearchResult>> ContainersSearchAsync(string imageName)
         {
             var containers = await Client.Containers.ListContainersAsync(new ContainersListParameters { All = true });
-            var results = containers
+            return containers
               .Where(container => container.Labels != null)
               .SelectMany(container => container.Labels
                   .Where(label => label.Key == "com.docker.compose.project")
@@ -232,8 +225,6 @@ namespace Renvarel.Docker
                   }))
               .Where(result => result.ImageName == imageName)
               .ToList();
-
-            return results;
         }
 
         public async Task ContainerDeleteAsync(string containerId)
@@ -262,7 +253,7 @@ namespace Renvarel.Docker
         public async Task<CreateContainerResponse> ContainerCreateAsync(ContainerPublish containerPublish)
         {
             var restartPolicy = containerPublish.RestartPolicy == "always" ? RestartPolicyKind.Always : RestartPolicyKind.No;
-            var container = await Client.Containers.CreateContainerAsync(new CreateContainerParameters
+            return await Client.Containers.CreateContainerAsync(new CreateContainerParameters
             {
                 // renvarel docker image params
                 Image = containerPublish.ImageName,
@@ -288,24 +279,19 @@ namespace Renvarel.Docker
                     }
                 }
             });
-
-            return container;
         }
 
         public async Task<bool> ContainerStartAsync(string containerId)
         {
-            var result = await Client.Containers.StartContainerAsync(containerId, new ContainerStartParameters { });
-            return result;
+            return await Client.Containers.StartContainerAsync(containerId, new ContainerStartParameters { });
         }
 
         public async Task<bool> ContainerStopAsync(string containerId)
         {
-            var result = await Client.Containers.StopContainerAsync(
+            return await Client.Containers.StopContainerAsync(
                 containerId,
                 new ContainerStopParameters { }
             );
-
-            return result;
         }
     }
 

@@ -64,8 +64,7 @@ namespace Renvarel.SyncDb
                 db.Database.GetDbConnection()
                     .ChangeDatabase(filter.DbName);
 
-                var rows = db.GetMigrationsRows(filter);
-                return Ok(rows);
+                return Ok(db.GetMigrationsRows(filter));
             }
             catch (Exception ex)
             {
@@ -156,9 +155,7 @@ namespace Renvarel.SyncDb
 
                 // The connection opened above stays open while UploadMigration switches databases
                 // on it.
-                bool result = db.UploadMigration(args.DbNames, sqlScripts);
-
-                return Ok(result);
+                return Ok(db.UploadMigration(args.DbNames, sqlScripts));
             }
             catch (Exception ex)
             {
@@ -179,8 +176,7 @@ namespace Renvarel.SyncDb
             {
                 db.Database.OpenConnection();
 
-                bool result = db.ClearMigration(args.DbNames, args.Patches);
-                return Ok(result);
+                return Ok(db.ClearMigration(args.DbNames, args.Patches));
             }
             catch (Exception ex)
             {
@@ -205,9 +201,7 @@ namespace Renvarel.SyncDb
                 db.Database.GetDbConnection()
                     .ChangeDatabase(row.DbName);
 
-                var newIten = db.ExecuteMigration(row.Id);
-
-                return Ok(newIten);
+                return Ok(db.ExecuteMigration(row.Id));
             }
             catch (Exception ex)
             {
@@ -223,8 +217,6 @@ namespace Renvarel.SyncDb
         /// </summary>
         private async Task<bool> ExecuteInstallScripts(string dbName, string folderName, HttpResponse response)
         {
-            WebMessageEvent eventStatus;
-
             // Прогресс перезапуска установки
             await (new WebMessageEvent($"Installing database {dbName} ..."))
                 .EventEmit(response);
@@ -290,11 +282,10 @@ namespace Renvarel.SyncDb
                 // Послеустановочный скрипт
                 ExecutePrePost(dbName, sqlScripts, "postinstall.sql");
 
-                eventStatus = new WebMessageEvent(
+                await new WebMessageEvent(
                     op: $"Database {dbName} has been installed successfully.",
                     percent: 100
-                );
-                await eventStatus.EventEmit(response);
+                ).EventEmit(response);
             }
 
             return true;

@@ -33,10 +33,9 @@ namespace Renvarel.Common
         {
             // A null filter becomes an empty one, so every criterion is sent unset.
             filter = filter ?? new ObjsFoldersFilter();
-            List<OBJS_FOLDER> result = new List<OBJS_FOLDER>();
             // Each {n} refers to the n-th argument after the SQL text, and the values are sent as
             // command parameters rather than spliced into the text.
-            result.AddRange(db.OBJS_FOLDERs.FromSqlRaw(@"
+            return db.OBJS_FOLDERs.FromSqlRaw(@"
             exec objs_folders_view
                 @mol_id = {0},
                 @keyword = {1},
@@ -45,8 +44,7 @@ namespace Renvarel.Common
                 @search = {4},
                 @obj_type = {5},
                 @obj_id = {6},
-                @ids = {7}", Application.UserId, KEYWORD, filter.RootId, filter.ParentId, filter.Search, filter.OBJ_TYPE, filter.OBJ_ID, filter.Ids));
-            return result.ToArray();
+                @ids = {7}", Application.UserId, KEYWORD, filter.RootId, filter.ParentId, filter.Search, filter.OBJ_TYPE, filter.OBJ_ID, filter.Ids).ToArray();
         }
 
         public OBJS_FOLDER[] GetFoldersByRef(int objId)
@@ -316,14 +314,13 @@ namespace Renvarel.Common
         public async Task<IEnumerable<OBJS_FOLDER>> CompareFolders(CompareFoldersParams folders)
         {
             // A null A or B makes string.Join throw before the query runs.
-            var result = await db.Database.GetDbConnection().QueryAsync<OBJS_FOLDER>("exec objs_folders_compare @mol_id = @userId, @a = @a, @b = @b",
+            return await db.Database.GetDbConnection().QueryAsync<OBJS_FOLDER>("exec objs_folders_compare @mol_id = @userId, @a = @a, @b = @b",
                 new
                 {
                     userId = Application.UserId,
                     a = string.Join(",", folders.A),
                     b = string.Join(",", folders.B),
                 });
-            return result;
         }
 
         /// <summary>

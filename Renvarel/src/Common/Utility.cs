@@ -173,7 +173,7 @@ namespace Renvarel.Common
         {
             // Each <br> becomes a space before the other tags are stripped, so the words on either
             // side stay apart.
-            return Regex.Replace(Regex.Replace(SanitizeLite(text).ToString(), "<br\\s*>", " ", RegexOptions.IgnoreCase), "<[\\d\\D]*?>", string.Empty).Replace("\n", " ");
+            return Regex.Replace(Regex.Replace(SanitizeLite(text), "<br\\s*>", " ", RegexOptions.IgnoreCase), "<[\\d\\D]*?>", string.Empty).Replace("\n", " ");
         }
 
         public static string SanitizeLite(string text)
@@ -341,7 +341,7 @@ namespace Renvarel.Common
         {
             // The input must match dd.MM.yyyy exactly. Otherwise ParseExact throws rather than
             // returning null.
-            return (DateTime?)DateTime.ParseExact(value, "dd.MM.yyyy", new CultureInfo("ru-ru"));
+            return DateTime.ParseExact(value, "dd.MM.yyyy", new CultureInfo("ru-ru"));
         }
     }
 }

@@ -166,8 +166,7 @@ public class UsersSetting
         var rec = db.UsersSettings.Find(id);
         if (rec == null)
         {
-            var t = new UsersSetting { Id = id, UserId = userId, GroupId = app.Environment.EnvironmentName, Settings = dbName };
-            db.UsersSettings.Add(t);
+            db.UsersSettings.Add(new UsersSetting { Id = id, UserId = userId, GroupId = app.Environment.EnvironmentName, Settings = dbName });
         }
         else
         {

@@ -41,7 +41,7 @@ namespace Renvarel.Context
         /// Seconds between queuing and start, e.g. added 10:00:00 and started 10:00:05 gives 5;
         /// null until started.
         /// </summary>
-        public double? LAG_START { get { return PROCESS_START != null ? (PROCESS_START.Value - ADD_DATE).TotalSeconds : (double?)null; } }
+        public double? LAG_START { get { return PROCESS_START != null ? (PROCESS_START.Value - ADD_DATE).TotalSeconds : null; } }
         /// <summary>
         /// Checks run in order, so any ERRORS text wins even over a finished run.
         /// </summary>

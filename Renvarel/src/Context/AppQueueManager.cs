@@ -40,7 +40,7 @@ namespace Renvarel.Context
             AppQueue running = db.AppQueues.Where(x => x.GROUP_NAME == groupName && x.PROCESS_START != null && x.PROCESS_END == null).FirstOrDefault();
             // Progress is the share of ended rows, e.g. 3 of 4 ended gives 0.75; an empty group
             // counts as 1.0.
-            var result = new AppQueueState
+            return new AppQueueState
             {
                 GroupName = groupName,
                 Progress = all.Length == 0 ? 1.0 : (1.0 * all.Where(x => x.PROCESS_END.HasValue).Count() / all.Length),
@@ -48,8 +48,6 @@ namespace Renvarel.Context
                 ItemLabel = running?.NOTE,
                 ItemPogress = running?.PROCESS_PROGRESS ?? 100
             };
-
-            return result;
         }
 
         /// <summary>

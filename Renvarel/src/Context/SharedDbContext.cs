@@ -223,10 +223,9 @@ public partial class SharedDbContext : DbContext
         var rolesArray = roles.Split(',');
         var rolesIds = Roles.Where(x => rolesArray.Contains(x.Name)).Select(x => x.Id).ToArray();
 
-        var objects = RolesObjects
+        return RolesObjects
             .Where(x => rolesIds.Contains(x.RoleId) && x.MolId == Application.UserId)
             .Select(x => x.ObjectId).ToList();
-        return objects;
     }
 
     /// <summary>
@@ -327,11 +326,10 @@ public partial class SharedDbContext : DbContext
     public int[] GetCurrentDbSubjects()
     {
         // Subjects follow the current database name; when no name is found the list may be empty.
-        int[] subjects = Database.GetDbConnection().Query<int>(
+        return Database.GetDbConnection().Query<int>(
             "select subject_id from app_databases_subjects where dbname = @dbname",
             new { dbname = GetCurrentDbName() }
         ).ToArray();
-        return subjects;
     }
 }
 

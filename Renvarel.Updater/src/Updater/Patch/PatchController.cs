@@ -30,8 +30,7 @@ public class PatchController : AppApiController, IDisposable
     [HttpGet("test")]
     public async Task<IActionResult> Test()
     {
-        var result = await Task.FromResult("PatchController started ok");
-        return Ok(result);
+        return Ok(await Task.FromResult("PatchController started ok"));
     }
 
 
@@ -40,8 +39,7 @@ public class PatchController : AppApiController, IDisposable
     {
         try
         {
-            var result = await this.patchService.PatchesList();
-            return Ok(result);
+            return Ok(await this.patchService.PatchesList());
         }
         catch (Exception ex)
         {

@@ -148,7 +148,7 @@ public class PatchService : IDisposable
                     var obj = new DirectoryInfo(patchFolder)
                         .GetFiles( dockerImage.ImageFile.FileName)
                         .First();
-                    dockerImage.ImageFile.ImageSizeMb = Math.Round((double)(obj.Length / 1048576.000), 3);
+                    dockerImage.ImageFile.ImageSizeMb = Math.Round(obj.Length / 1048576.000, 3);
                 }
                 else
                 {
