@@ -116,7 +116,7 @@ namespace Renvarel.Common
                 KEYWORD = KEYWORD,
                 OBJ_TYPE = objType,
                 NAME = "Новая папка #" + nodeId,
-                STATUS_ID = 1,
+                STATUS_ID = (int)ObjsFoldersStatuses.Opened,
                 ADD_DATE = DateTime.Now,
                 ADD_MOL_ID = Application.UserId,
             };
@@ -386,7 +386,7 @@ namespace Renvarel.Common
                 data = new Context.OBJS_FOLDER
                 {
                     KEYWORD = "BUFFER",
-                    STATUS_ID = 0,
+                    STATUS_ID = (int)ObjsFoldersStatuses.System,
                     NAME = "Буфер",
                     ADD_DATE = DateTime.Now,
                     ADD_MOL_ID = Application.UserId,

@@ -44,7 +44,7 @@ public class AppOption : TreeNode
     {
         get { return VAL_STRING; }
         // Assigning null keeps the current VAL_TYPE.
-        set { VAL_STRING = value; if (value != null) VAL_TYPE = "string"; }
+        set { VAL_STRING = value; if (value != null) VAL_TYPE = DbOptionTypes.String; }
     }
 
 
@@ -56,7 +56,7 @@ public class AppOption : TreeNode
         {
             VAL_NUMBER = value;
             // VAL_TYPE becomes "number" even when the value is null.
-            VAL_TYPE = "number";
+            VAL_TYPE = DbOptionTypes.Number;
         }
     }
 
@@ -65,12 +65,12 @@ public class AppOption : TreeNode
     {
         // Reads return null unless VAL_TYPE is "roles". ValString returns the same text whatever
         // the type.
-        get { return VAL_TYPE == "roles" ? VAL_STRING : null; }
+        get { return VAL_TYPE == DbOptionTypes.Roles ? VAL_STRING : null; }
         set
         {
             VAL_STRING = value;
             if (value != null)
-                VAL_TYPE = "roles";
+                VAL_TYPE = DbOptionTypes.Roles;
         }
     }
 

@@ -188,21 +188,21 @@ public partial class SharedDbContext : DbContext
         {
             if (option.VAL_NUMBER is not null)
             {
-                option.VAL_TYPE = "number";
+                option.VAL_TYPE = DbOptionTypes.Number;
             }
             else if (option.VAL_DATE is not null)
             {
-                option.VAL_TYPE = "date";
+                option.VAL_TYPE = DbOptionTypes.Date;
             }
             else
             {
-                option.VAL_TYPE = "string";
+                option.VAL_TYPE = DbOptionTypes.String;
             }
             this.SaveChanges();
         }
 
         // Number options return the number as text; date options return VAL_STRING, not the date.
-        return option?.VAL_TYPE == "number" ? option.VAL_NUMBER.ToString() : option?.VAL_STRING;
+        return option?.VAL_TYPE == DbOptionTypes.Number ? option.VAL_NUMBER.ToString() : option?.VAL_STRING;
     }
 
     /// <summary>
