@@ -45,30 +45,19 @@ namespace Renvarel.Common
             DirectoryInfo dirInfo = new DirectoryInfo(fullDirPath);
             if (!dirInfo.Exists) dirInfo.Create();
 
-            try
-            {
-                if (File.Exists(fullDirPath)) File.Delete(fullDirPath);
+            if (File.Exists(fullDirPath)) File.Delete(fullDirPath);
 
-                using (var ostream = File.Create(fullPath))
-                {
-                    if (ostream != null)
-                    {
-                        await file.CopyToAsync(ostream);
-                        ostream.Dispose();
-                    }
-                }
-
-                return new UploadedFile
-                {
-                    FileName = fileName,
-                    FilePath = fullPath,
-                    FileUrl = path + "/" + fileName
-                };
-            }
-            catch (Exception x)
+            using (var ostream = File.Create(fullPath))
             {
-                throw x;
+                await file.CopyToAsync(ostream);
             }
+
+            return new UploadedFile
+            {
+                FileName = fileName,
+                FilePath = fullPath,
+                FileUrl = path + "/" + fileName
+            };
         }
 
         /// <summary>

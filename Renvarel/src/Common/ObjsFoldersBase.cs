@@ -187,7 +187,6 @@ namespace Renvarel.Common
             {
                 AssertEdit((int)ev.TargetId);
             }
-            var data = db.OBJS_FOLDERs.SingleOrDefault(x => x.NODE_ID == ev.SourceId);
             var nodes = new ObjsFoldersTreeNodes(db, Application, KEYWORD);
             await nodes.MoveNodeAsync(ev);
             return GetFolder(ev.SourceId);

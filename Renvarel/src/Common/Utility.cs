@@ -180,7 +180,7 @@ namespace Renvarel.Common
         {
             // style and script blocks are removed with their content. Stripping only the tags
             // would leave the CSS or code text behind.
-            if (text == null || string.IsNullOrEmpty(text)) { return ""; }
+            if (string.IsNullOrEmpty(text)) { return ""; }
             return Regex.Replace(Regex.Replace(
                 text,
                 "<style[\\d\\D]*?>[\\d\\D]*?</style>", string.Empty, RegexOptions.IgnoreCase),

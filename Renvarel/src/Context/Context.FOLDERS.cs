@@ -149,7 +149,7 @@ public partial class SharedDbContext
     public async Task<bool> ObjsFoldersToggle(int folderId)
     {
         // Runs for the current user; the row count is ignored and the result is always true.
-        var res = await Database.ExecuteSqlRawAsync("objs_folder_toggle @mol_id = {0}, @folder_id = {1}", 
+        await Database.ExecuteSqlRawAsync("objs_folder_toggle @mol_id = {0}, @folder_id = {1}", 
             Application.UserId, folderId);
         return true;
     }

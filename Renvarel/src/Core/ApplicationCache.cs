@@ -26,10 +26,7 @@ namespace Renvarel.Core
                     // gone after 12:00:30; the stale entry is removed on read.
                     if (value.AddDate.AddSeconds(value.Expiration.TotalSeconds) < DateTime.Now)
                     {
-                        if (value != null)
-                        {
-                            cache.Remove(key);
-                        }
+                        cache.Remove(key);
                         value = null;
                     }
                 }

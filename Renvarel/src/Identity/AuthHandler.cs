@@ -108,27 +108,16 @@ namespace Renvarel.Identity
         /// </summary>
         public static bool ValidateToken(string token)
         {
-            try
+            if (IsEmptyToken(token))
             {
-                if (IsEmptyToken(token))
-                {
-                    return false;
-                }
+                return false;
+            }
 
-                return new JWT.Builder.JwtBuilder()
-                    .WithAlgorithm(new JWT.Algorithms.HMACSHA256Algorithm())
-                    .WithSecret(AppSettings.TokenSecret)
-                    .MustVerifySignature()
-                    .Decode(token) != null;
-            }
-            catch (TokenExpiredException ex)
-            {
-                throw ex;
-            }
-            catch (SignatureVerificationException ex)
-            {
-                throw ex;
-            }
+            return new JWT.Builder.JwtBuilder()
+                .WithAlgorithm(new JWT.Algorithms.HMACSHA256Algorithm())
+                .WithSecret(AppSettings.TokenSecret)
+                .MustVerifySignature()
+                .Decode(token) != null;
         }
 
         private static bool IsEmptyToken(string token)

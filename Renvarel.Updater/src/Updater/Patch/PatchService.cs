@@ -292,13 +292,11 @@ public class PatchService : IDisposable
                         ImageFile = dockerImage.ImageFile != null
                             ? new DockerFileImage
                             {
-                                ContainerPort = dockerImage.ImageFile?.ContainerPort,
-                                HostPort = dockerImage.ImageFile?.HostPort,
-                                RestartPolicy = dockerImage.ImageFile?.RestartPolicy,
+                                ContainerPort = dockerImage.ImageFile.ContainerPort,
+                                HostPort = dockerImage.ImageFile.HostPort,
+                                RestartPolicy = dockerImage.ImageFile.RestartPolicy,
                                 AutoStart = dockerImage.ImageFile.AutoStart,
-                                FileName = dockerImage.ImageFile != null
-                                    ? patchFolder + "/" + dockerImage.ImageFile.FileName
-                                    : null
+                                FileName = patchFolder + "/" + dockerImage.ImageFile.FileName
                             }
                             : null
                     }, response
