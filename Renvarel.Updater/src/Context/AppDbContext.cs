@@ -165,8 +165,6 @@ namespace Renvarel.Context
             scriptText = scriptText.Replace("\ngo\n", GO, StringComparison.OrdinalIgnoreCase);
 
             var sqlItems = scriptText.Split(new[] { GO }, StringSplitOptions.RemoveEmptyEntries);
-            var errors = string.Empty;
-            var res = string.Empty;
 
             if (sqlItems.Length > 0 && sqlItems[0].StartsWith("-- dbcontext:"))
             {

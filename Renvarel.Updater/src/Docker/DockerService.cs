@@ -235,7 +235,6 @@ namespace Renvarel.Docker
 
         public async Task<string> ContainerSearchAndDeleteAsync(string imageName)
         {
-            var result = "";
             var results = await ImageSearchAsync(imageName);
             if (results.Count > 0)
             {
@@ -247,7 +246,7 @@ namespace Renvarel.Docker
 
                 await ImageDeleteAsync(imageName);
             }
-            return result;
+            return "";
         }
 
         public async Task<CreateContainerResponse> ContainerCreateAsync(ContainerPublish containerPublish)
