@@ -10,7 +10,6 @@ using Microsoft.IdentityModel.Tokens;
 using Renvarel.Config;
 using Renvarel.Context;
 using System.IdentityModel.Tokens.Jwt;
-using JWT;
 
 namespace Renvarel.Identity
 {
